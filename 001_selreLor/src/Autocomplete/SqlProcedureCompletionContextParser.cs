@@ -1,0 +1,106 @@
+using System.Text.RegularExpressions;
+
+namespace selreLor.Autocomplete
+{
+    internal sealed class SqlProcedureCompletionContext
+    {
+        public string Schema { get; set; }
+        public string Prefix { get; set; }
+        public string SearchText { get; set; }
+    }
+
+    /// <summary>
+    /// Reads the text before the caret and, when it ends with EXEC or EXECUTE followed by a partial
+    /// one- or two-part name, splits it into schema and prefix.
+    /// </summary>
+    internal static class SqlProcedureCompletionContextParser
+    {
+        public static SqlProcedureCompletionContext Parse(string textBeforeCaret)
+        {
+            if (string.IsNullOrWhiteSpace(textBeforeCaret))
+            {
+                return null;
+            }
+
+            // The pattern is anchored at the end, so it matches only when the name is the last
+            // thing typed; "EXEC dbo." gives schema "dbo" and an empty prefix.
+            Match match = Regex.Match(textBeforeCaret,
+                @"
+                \b
+                (?:EXEC|EXECUTE)
+                \s+
+                (?<object>
+                    (?:\[[^\]]*\]|[A-Za-z_][A-Za-z0-9_$#@]*)
+                    (?:
+                        \s*\.\s*
+                        (?:\[[^\]]*\]|[A-Za-z_][A-Za-z0-9_$#@]*)?
+                    )?
+                )
+                \s*
+                $",
+                RegexOptions.IgnoreCase |
+                RegexOptions.IgnorePatternWhitespace |
+                RegexOptions.CultureInvariant);
+
+            if (!match.Success)
+            {
+                return null;
+            }
+
+            string rawObject = match.Groups["object"].Value.Trim();
+
+            if (string.IsNullOrWhiteSpace(rawObject))
+            {
+                return null;
+            }
+
+            string schema = null;
+            string prefix = rawObject;
+
+            // LastIndexOf splits at the final dot, so a bracketed schema containing a dot keeps
+            // everything before it as the schema.
+            int dotIndex = rawObject.LastIndexOf('.');
+
+            if (dotIndex >= 0)
+            {
+                schema = rawObject.Substring(0, dotIndex).Trim();
+                prefix = rawObject.Substring(dotIndex + 1).Trim();
+            }
+
+            schema = RemoveBrackets(schema);
+            prefix = RemoveBrackets(prefix);
+            
+            return new SqlProcedureCompletionContext
+            {
+                Schema = schema,
+                Prefix = prefix,
+                SearchText = rawObject
+            };
+        }
+
+        /// <summary>
+        /// Strips one outer pair of brackets only; "[a]" becomes "a", while null or blank input is
+        /// returned unchanged.
+        /// </summary>
+        private static string RemoveBrackets(string value)
+        {
+            if (string.IsNullOrWhiteSpace(value))
+            {
+                return value;
+            }
+
+            value = value.Trim();
+
+            if (value.StartsWith("[") &&
+                value.EndsWith("]") &&
+                value.Length >= 2)
+            {
+                return value.Substring(
+                    1,
+                    value.Length - 2);
+            }
+
+            return value;
+        }
+    }
+}
