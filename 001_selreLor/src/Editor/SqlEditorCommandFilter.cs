@@ -162,7 +162,7 @@ namespace selreLor.Editor
                 }
             }
 
-            return _nextTarget?.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut) ?? VSConstants.OLECMDERR_E_NOTSUPPORTED;
+            return _nextTarget?.Exec(ref pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut) ?? (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
         }
 
         private bool IsSqlDocument()

@@ -82,7 +82,7 @@ namespace selreLor.Session
 
             var json = JsonConvert.SerializeObject(
                 snapshot,
-                Formatting.Indented);
+                Newtonsoft.Json.Formatting.Indented);
 
             // The file is written to a temp file first so a failed write leaves the previous
             // session file intact.
@@ -121,7 +121,7 @@ namespace selreLor.Session
 
             var json = JsonConvert.SerializeObject(
                 snapshot,
-                Formatting.Indented);
+                Newtonsoft.Json.Formatting.Indented);
 
             var tempFile = SessionFile + ".tmp";
 

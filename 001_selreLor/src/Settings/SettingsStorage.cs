@@ -56,7 +56,7 @@ namespace selreLor.Settings
 
             string json = JsonConvert.SerializeObject(
                 settings,
-                Formatting.Indented);
+                Newtonsoft.Json.Formatting.Indented);
 
             // Writing to a side file first means a failed write leaves the old settings file
             // intact; only the delete-then-move window can lose it.

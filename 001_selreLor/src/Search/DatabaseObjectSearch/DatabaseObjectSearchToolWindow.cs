@@ -57,7 +57,7 @@ namespace selreLor.Search.DatabaseObjectSearch
             uint commandId)
         {
             return commandGroup == VSConstants.GUID_VSStandardCommandSet97 &&
-                   commandId == (uint)VSConstants.VSStd97CmdID.ActivateDocumentWindow;
+                   commandId == (uint)VSConstants.VSStd97CmdID.PaneActivateDocWindow;
         }
 
         private void CloseSearchWindow()
