@@ -113,8 +113,9 @@ namespace selreLor
                     GetSelectionBaseIndent(
                         textSelection,
                         selectedText);
-                // Tells ApplySelectionBaseIndent whether the first line carried its own indent; if
-                // not, the editor text before the selection already provides it.
+                // Tells ApplySelectionBaseIndent whether the first line carried its own indent,
+                // which FormatSql then applies; if not, the editor text before the selection
+                // already provides it.
                 var selectionContainsIndent =
                     Regex.IsMatch(
                         selectedText,
@@ -186,9 +187,9 @@ namespace selreLor
         }
 
         /// <summary>
-        /// Prefixes every non-blank line with indent. Line 0 is skipped when its indent already
-        /// sits in the editor before the selection, so it is not doubled. Output uses
-        /// Environment.NewLine.
+        /// Prefixes every non-blank line but line 0 with indent, whose indent already sits in the
+        /// editor before the selection. A selection with its own indent is returned as it is,
+        /// because FormatSql already indented every line. Output uses Environment.NewLine.
         /// </summary>
         private static string ApplySelectionBaseIndent(
             string sql,
@@ -196,7 +197,8 @@ namespace selreLor
             bool selectionContainsIndent)
         {
             if (string.IsNullOrEmpty(sql)
-                || string.IsNullOrEmpty(indent))
+                || string.IsNullOrEmpty(indent)
+                || selectionContainsIndent)
             {
                 return sql;
             }
@@ -212,8 +214,7 @@ namespace selreLor
                 if (string.IsNullOrWhiteSpace(lines[index]))
                     continue;
 
-                if (index == 0
-                    && !selectionContainsIndent)
+                if (index == 0)
                 {
                     continue;
                 }
@@ -302,11 +303,11 @@ namespace selreLor
                 fragment,
                 out formattedSql);
 
-            // Joins a line break after a JOIN keyword, e.g. "LEFT JOIN\n    t" becomes "LEFT JOIN
-            // t".
+            // Joins a line break after a JOIN keyword, e.g. "LEFT OUTER JOIN\n    t" becomes "LEFT
+            // OUTER JOIN t".
             formattedSql = Regex.Replace(
                 formattedSql,
-                @"\b(INNER|LEFT|RIGHT|FULL|CROSS)\s+JOIN\s*\r?\n\s*",
+                @"\b(INNER|(?:LEFT|RIGHT|FULL)(?:\s+OUTER)?|CROSS)\s+JOIN\s*\r?\n\s*",
                 "$1 JOIN ",
                 RegexOptions.IgnoreCase);
 
@@ -379,7 +380,7 @@ namespace selreLor
             // The lookahead leaves blank lines unindented.
             return Regex.Replace(
                 sql,
-                @"(?m)^(?=\s*\S)",
+                @"(?m)^(?=[ \t]*\S)",
                 baseIndent);
         }
     }

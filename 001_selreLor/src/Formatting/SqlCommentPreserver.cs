@@ -28,6 +28,7 @@ namespace selreLor.Formatting
             public CommentKind Kind { get; set; }
             public string PreviousCodeLine { get; set; }
             public string NextCodeLine { get; set; }
+            public string CodeLine { get; set; }
             public int OriginalLineIndex { get; set; }
 
             /// <summary>
@@ -138,6 +139,7 @@ namespace selreLor.Formatting
                     Kind = hasCodeBeforeComment ? CommentKind.Inline : CommentKind.FullLine,
                     PreviousCodeLine = prev,
                     NextCodeLine = next,
+                    CodeLine = hasCodeBeforeComment ? codePart.Trim() : null,
                     OriginalLineIndex = i
                 };
                 comments.Add(info);
@@ -265,12 +267,15 @@ namespace selreLor.Formatting
         }
 
         /// <summary>
-        /// Appends the comment to the end of the anchor line. With no anchor it goes on a new last
-        /// line, so it is never lost.
+        /// Appends the comment to the end of the line holding the code it trailed, else of the
+        /// anchor line. With neither it goes on a new last line, so it is never lost.
         /// </summary>
         private static void RestoreInlineComment(List<string> lines, CommentInfo comment)
         {
-            var targetLine = FindBestAnchorLine(lines, comment);
+            var targetLine = FindSimilarLine(lines, comment.CodeLine);
+
+            if (targetLine < 0)
+                targetLine = FindBestAnchorLine(lines, comment);
 
             if (targetLine < 0)
             {

@@ -48,9 +48,11 @@ namespace selreLor.Formatting
 
         /// <summary>
         /// Only a leading CREATE or CREATE OR ALTER of a procedure, view, function or trigger is
-        /// rewritten, because the pattern is anchored with ^ and has no Multiline option. CREATE
-        /// inside the body is left alone.
+        /// rewritten, because the pattern is anchored with ^ and has no Multiline option; only
+        /// whitespace and comments may stand before it. CREATE inside the body is left alone.
         /// </summary>
+        private const string LeadingCommentsPattern = @"^((?:\s|--[^\r\n]*|/\*[\s\S]*?\*/)*)";
+
         public static string ConvertToAlter(string definition)
         {
             if (string.IsNullOrWhiteSpace(definition))
@@ -62,14 +64,14 @@ namespace selreLor.Formatting
             // "CREATE" and fail to match "OR ALTER".
             definition = Regex.Replace(
                 definition,
-                @"^\s*CREATE\s+OR\s+ALTER\s+(PROCEDURE|PROC|VIEW|FUNCTION|TRIGGER)\b",
-                "ALTER $1",
+                LeadingCommentsPattern + @"CREATE\s+OR\s+ALTER\s+(PROCEDURE|PROC|VIEW|FUNCTION|TRIGGER)\b",
+                "$1ALTER $2",
                 RegexOptions.IgnoreCase);
 
             definition = Regex.Replace(
                 definition,
-                @"^\s*CREATE\s+(PROCEDURE|PROC|VIEW|FUNCTION|TRIGGER)\b",
-                "ALTER $1",
+                LeadingCommentsPattern + @"CREATE\s+(PROCEDURE|PROC|VIEW|FUNCTION|TRIGGER)\b",
+                "$1ALTER $2",
                 RegexOptions.IgnoreCase);
 
             return definition;
