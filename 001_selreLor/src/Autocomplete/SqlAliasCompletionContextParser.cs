@@ -6,8 +6,8 @@ namespace selreLor.Autocomplete
     internal static class SqlAliasCompletionContextParser
     {
         /// <summary>
-        /// Returns null when the text is blank, does not end in an identifier, or has no SELECT
-        /// before the word.
+        /// Returns null when the text is blank, does not end in an identifier, the identifier follows
+        /// a dot, or has no SELECT before the word.
         /// </summary>
         public static SqlAliasCompletionContext Parse(string textBeforeCaret)
         {
@@ -25,6 +25,10 @@ namespace selreLor.Autocomplete
                 return null;
 
             string prefix = prefixMatch.Groups["prefix"].Value;
+
+            // A word after a dot is a column of that alias, left to the qualified column parser.
+            if (prefixMatch.Index > 0 && textBeforeCaret[prefixMatch.Index - 1] == '.')
+                return null;
 
             string beforePrefix = textBeforeCaret.Substring(0, prefixMatch.Index);
 

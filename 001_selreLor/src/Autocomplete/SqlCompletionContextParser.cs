@@ -11,7 +11,7 @@ namespace selreLor.Autocomplete
                 return null;
 
             // Needs the keyword, whitespace, and a name or "schema.name" at the end; "FROM dbo."
-            // matches with an empty name part.
+            // matches with an empty name part, and the last bracket may still be open ("[Ord").
             Match match = Regex.Match(
                 textBeforeCaret,
                 @"
@@ -27,10 +27,10 @@ namespace selreLor.Autocomplete
                 )
                 \s+
                 (?<object>
-                    (?:\[[^\]]*\]|[A-Za-z_][A-Za-z0-9_$#@]*)
+                    (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)
                     (?:
                         \s*\.\s*
-                        (?:\[[^\]]*\]|[A-Za-z_][A-Za-z0-9_$#@]*)?
+                        (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)?
                     )?
                 )
                 \s*
@@ -98,8 +98,8 @@ namespace selreLor.Autocomplete
         }
 
         /// <summary>
-        /// Strips brackets only when both ends are present, unlike the column parser, so "[Ord"
-        /// stays as it is.
+        /// Strips one outer pair of brackets, or the opening bracket of a name still being typed,
+        /// so "[Ord" becomes "Ord".
         /// </summary>
         private static string RemoveBrackets(string value)
         {
@@ -116,6 +116,9 @@ namespace selreLor.Autocomplete
                     1,
                     value.Length - 2);
             }
+
+            if (value.StartsWith("["))
+                return value.Substring(1);
 
             return value;
         }

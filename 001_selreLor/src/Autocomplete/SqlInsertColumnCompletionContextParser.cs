@@ -16,8 +16,8 @@ namespace selreLor.Autocomplete
             }
 
             // The statement must start with INSERT INTO and a schema-qualified target followed by
-            // "(". Everything after "(" up to the end is captured, so the caret is assumed to sit
-            // inside the column list.
+            // "(". Everything after "(" up to the end is captured when no ")" closes it, so the
+            // caret sits inside the column list.
             Match match = Regex.Match(
                 statementText,
                 @"
@@ -32,7 +32,7 @@ namespace selreLor.Autocomplete
                 (?<object>\[[^\]]+\]|[A-Za-z_][A-Za-z0-9_$#@]*)
                 \s*
                 \(
-                (?<columns>[\s\S]*)
+                (?<columns>[^)]*)
                 $
                 ",
                 RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);

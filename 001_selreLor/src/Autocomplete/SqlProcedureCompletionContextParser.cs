@@ -23,17 +23,18 @@ namespace selreLor.Autocomplete
             }
 
             // The pattern is anchored at the end, so it matches only when the name is the last
-            // thing typed; "EXEC dbo." gives schema "dbo" and an empty prefix.
+            // thing typed; "EXEC dbo." gives schema "dbo" and an empty prefix, and the last bracket
+            // may still be open ("[us").
             Match match = Regex.Match(textBeforeCaret,
                 @"
                 \b
                 (?:EXEC|EXECUTE)
                 \s+
                 (?<object>
-                    (?:\[[^\]]*\]|[A-Za-z_][A-Za-z0-9_$#@]*)
+                    (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)
                     (?:
                         \s*\.\s*
-                        (?:\[[^\]]*\]|[A-Za-z_][A-Za-z0-9_$#@]*)?
+                        (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)?
                     )?
                 )
                 \s*
@@ -79,8 +80,8 @@ namespace selreLor.Autocomplete
         }
 
         /// <summary>
-        /// Strips one outer pair of brackets only; "[a]" becomes "a", while null or blank input is
-        /// returned unchanged.
+        /// Strips one outer pair of brackets, or the opening bracket of a name still being typed;
+        /// "[a]" and "[a" become "a", while null or blank input is returned unchanged.
         /// </summary>
         private static string RemoveBrackets(string value)
         {
@@ -98,6 +99,11 @@ namespace selreLor.Autocomplete
                 return value.Substring(
                     1,
                     value.Length - 2);
+            }
+
+            if (value.StartsWith("["))
+            {
+                return value.Substring(1);
             }
 
             return value;

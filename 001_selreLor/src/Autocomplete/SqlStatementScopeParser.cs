@@ -21,6 +21,14 @@ namespace selreLor.Autocomplete
                 return string.Empty;
             }
 
+            // A ";" ends a statement, so only the text after the last one is searched.
+            sql = sql.Substring(sql.LastIndexOf(';') + 1);
+
+            if (string.IsNullOrWhiteSpace(sql))
+            {
+                return string.Empty;
+            }
+
             // Son statement keyword'ünü bul.
             MatchCollection keywordMatches =
                 Regex.Matches(
@@ -113,9 +121,9 @@ namespace selreLor.Autocomplete
         }
 
         /// <summary>
-        /// Returns the text from the last keyword at or before the caret up to the next keyword;
-        /// the caret is clamped to the text bounds, and the result is empty if no keyword precedes
-        /// it.
+        /// Returns the text from the last keyword at or before the caret up to the next keyword or
+        /// ";"; the caret is clamped to the text bounds, and the result is empty if no keyword
+        /// precedes it since the last ";".
         /// </summary>
         public static string GetCurrentStatementText(
                 string fullText,
@@ -142,11 +150,19 @@ namespace selreLor.Autocomplete
                     @"(?im)(?<![A-Za-z0-9_$#@])(?:SELECT|INSERT|UPDATE|DELETE|MERGE)\b",
                     RegexOptions.CultureInvariant);
 
+            int statementStart = caretPosition > 0 ? fullText.LastIndexOf(';', caretPosition - 1) + 1 : 0;
+            int statementEnd = fullText.IndexOf(';', caretPosition);
+
             Match currentMatch = null;
             Match nextMatch = null;
 
             foreach (Match match in matches)
             {
+                if (match.Index < statementStart)
+                {
+                    continue;
+                }
+
                 if (match.Index <= caretPosition)
                 {
                     currentMatch = match;
@@ -169,6 +185,11 @@ namespace selreLor.Autocomplete
                 nextMatch != null
                     ? nextMatch.Index
                     : fullText.Length;
+
+            if (statementEnd >= 0 && statementEnd < lastStart)
+            {
+                lastStart = statementEnd;
+            }
 
             int length = lastStart - start;
 

@@ -66,6 +66,14 @@ namespace selreLor.Autocomplete
                             HAVING\b
                             |
                             SET\b
+                            |
+                            WITH\b
+                            |
+                            OUTER\b
+                            |
+                            APPLY\b
+                            |
+                            AS\b
                         )
                         [A-Za-z_][A-Za-z0-9_$#@]*
                     )
