@@ -126,16 +126,22 @@ namespace selreLor.Autocomplete
                     var aliasCompletionContext = SqlAliasCompletionContextParser.Parse(textBeforeCaret);
                     var tableContext = SqlCompletionContextParser.Parse(textBeforeCaret);
 
+                    var fullText = snapshot.GetText();
+                    // Unlike currentStatementText, this statement also includes text after the
+                    // caret, so update parsers can see a FROM clause that follows the SET.
+                    var fullCurrentStatement = SqlStatementScopeParser.GetCurrentStatementText(fullText, currentCaretPosition);
+
                     // Alias completion takes priority over every metadata lookup. It needs no
                     // database round trip, and when it matches, the result is shown at once.
                     if (aliasCompletionContext != null)
                     {
                         // While a statement has no FROM yet (for example "SELECT o" typed before
                         // the FROM clause), its aliases can only be found in text after the caret.
-                        // In that case the whole statement is parsed from the full buffer.
+                        // In that case the whole statement at the caret is parsed from the full
+                        // buffer.
                         var references = SqlTableReferenceParser.Parse(
                             AliasReferencesNeedFullStatement(aliasCompletionContext.StatementText)
-                                ? GetCurrentStatementText(snapshot.GetText())
+                                ? fullCurrentStatement
                                 : aliasCompletionContext.StatementText);
 
                         // Aliases are case-insensitive, so duplicates collapse into one entry.
@@ -163,11 +169,6 @@ namespace selreLor.Autocomplete
                             return;
                         }
                     }
-
-                    var fullText = snapshot.GetText();
-                    // Unlike currentStatementText, this statement also includes text after the
-                    // caret, so update parsers can see a FROM clause that follows the SET.
-                    var fullCurrentStatement = SqlStatementScopeParser.GetCurrentStatementText(fullText, currentCaretPosition);
 
                     // Each Try* helper returns false when its context does not apply, for example
                     // because of a missing alias, connection or matching column. Evaluation then
@@ -262,7 +263,7 @@ namespace selreLor.Autocomplete
                     if (tableContext == null && unqualifiedColumnContext != null)
                     {
                         var handled = await TryShowUnqualifiedColumnCompletionAsync(
-                            snapshot,
+                            fullCurrentStatement,
                             unqualifiedColumnContext,
                             requestVersion);
 
@@ -857,6 +858,8 @@ namespace selreLor.Autocomplete
                 return false;
             }
 
+            IncludeTypedBrackets(textBeforeCaret, ref replacementStart, ref replacementLength);
+
             // Closes the popup before the edit, so the caret move caused by the edit has no popup
             // to close and no stale list stays visible.
             _popup.Close();
@@ -920,6 +923,27 @@ namespace selreLor.Autocomplete
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The parsers strip brackets from the prefix, so a span that ends at the caret is widened
+        /// to the whole typed name: "[Ord" or "[Ord]", not "Ord" alone.
+        /// </summary>
+        private static void IncludeTypedBrackets(string textBeforeCaret, ref int replacementStart, ref int replacementLength)
+        {
+            if (replacementStart + replacementLength != textBeforeCaret.Length)
+            {
+                return;
+            }
+
+            int closing = replacementLength > 0 && textBeforeCaret.EndsWith("]") ? 1 : 0;
+            int opening = replacementStart - 1 - closing;
+
+            if (opening >= 0 && textBeforeCaret[opening] == '[')
+            {
+                replacementStart = opening;
+                replacementLength += 1 + closing;
+            }
         }
 
         /// <summary>
@@ -1548,7 +1572,7 @@ namespace selreLor.Autocomplete
         /// typed. Each suggestion shows the qualifier to use.
         /// </summary>
         private async Task<bool> TryShowUnqualifiedColumnCompletionAsync(
-            Microsoft.VisualStudio.Text.ITextSnapshot snapshot,
+            string statementText,
             SqlUnqualifiedColumnCompletionContext context,
             int requestVersion)
         {
@@ -1558,9 +1582,8 @@ namespace selreLor.Autocomplete
                 return false;
             }
 
-            // The statement is cut from the full buffer, so table references after the caret, such
-            // as a FROM following the select list, are included.
-            var statementText = GetCurrentStatementText(snapshot.GetText());
+            // The statement at the caret is cut from the full buffer, so table references after
+            // the caret, such as a FROM following the select list, are included.
             var references = SqlTableReferenceParser.Parse(statementText);
             if (references == null || references.Count == 0)
             {
@@ -2959,12 +2982,14 @@ namespace selreLor.Autocomplete
                 var replacementText = FunctionCallBuilder.Build(definition, committedObjectName);
 
                 var snapshot = _textView.TextSnapshot;
-                var committedText = committedObjectName;
-                // The committed text is assumed to end at the caret. A negative start means it
-                // cannot be there, so nothing is replaced.
-                var committedStart = _textView.Caret.Position.BufferPosition.Position - committedText.Length;
+                // The committed name is assumed to end at the caret, its schema as typed, with or
+                // without brackets. When it is not there, nothing is replaced.
+                var committed = Regex.Match(
+                    snapshot.GetText(0, _textView.Caret.Position.BufferPosition.Position),
+                    @"\[?" + Regex.Escape(item.SchemaName) + @"\]?\s*\.\s*" + Regex.Escape(item.ObjectName) + "$",
+                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-                if (committedStart < 0)
+                if (!committed.Success)
                 {
                     return;
                 }
@@ -2976,7 +3001,7 @@ namespace selreLor.Autocomplete
                 {
                     using (var edit = _textView.TextBuffer.CreateEdit())
                     {
-                        edit.Replace(committedStart, committedText.Length, replacementText);
+                        edit.Replace(committed.Index, committed.Length, replacementText);
                         edit.Apply();
                     }
                 }

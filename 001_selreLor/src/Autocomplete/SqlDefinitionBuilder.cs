@@ -47,7 +47,11 @@ namespace selreLor.Autocomplete
                     "    " + BuildKeyDefinition(key));
             }
 
-            foreach (SqlForeignKeyMetadata foreignKey in foreignKeys)
+            // The list also holds other tables' keys that reference this one; only the table's
+            // own keys belong in its CREATE TABLE.
+            foreach (SqlForeignKeyMetadata foreignKey in foreignKeys.Where(x =>
+                string.Equals(x.SchemaName, schemaName, StringComparison.OrdinalIgnoreCase) &&
+                string.Equals(x.ObjectName, objectName, StringComparison.OrdinalIgnoreCase)))
             {
                 definitionLines.Add(
                     "    " + BuildForeignKeyDefinition(foreignKey));
