@@ -245,6 +245,7 @@ namespace selreLor
             if (disposing)
             {
                 _automaticUpdateChecker?.Dispose();
+                _querySessionAutoSaver?.Dispose();
 
                 // Detaches the deferred-notice handler so a disposed package is not kept reachable
                 // from the main window.

@@ -15,6 +15,8 @@ namespace selreLor.Tests
     /// <summary>
     /// Points the user's local data folder (settings, sessions, logs) at a temporary folder before
     /// any test runs, so no test touches the real one. Under Mono that folder follows XDG_DATA_HOME.
+    /// Mono does not make other threads wait for a module initializer, so the tests run one at a
+    /// time (xunit.runner.json).
     /// </summary>
     internal static class TestDataFolder
     {
@@ -23,9 +25,10 @@ namespace selreLor.Tests
         [ModuleInitializer]
         internal static void Initialize()
         {
-            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "selreLor-data-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path);
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "selreLor-data-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", path);
+            Path = path;
         }
     }
 }

@@ -74,6 +74,11 @@ namespace selreLor.Commands
                 var snapshot =
                     manager.CreateSnapshot();
 
+                // Save appends the closed history entries to the same list, so the open queries
+                // are counted first.
+                var openQueryCount =
+                    snapshot.Queries.Count;
+
                 // Saving happens before the success message, so the message is only shown once the
                 // file write returned.
                 QuerySessionStorage.Save(snapshot);
@@ -82,7 +87,7 @@ namespace selreLor.Commands
                     _package,
                     "Yedekleme tamamlandı.\r\n\r\n" +
                     "Query sayısı: " +
-                    snapshot.Queries.Count + "\r\n" +
+                    openQueryCount + "\r\n" +
                     "Dosya: " +
                     QuerySessionStorage.SessionFilePath,
                     "selreLor",

@@ -78,12 +78,14 @@ namespace selreLor.Session
 
                         if (live != null)
                         {
-                            // Only server and database are known here, so the cached entry gets
-                            // authentication type 0 and no user name.
+                            // The authentication type and user name are kept too, so a SQL
+                            // login window is restored as one.
                             QueryConnectionCache.Set(
                                 document,
                                 live.ServerName,
-                                live.DatabaseName);
+                                live.DatabaseName,
+                                live.AuthenticationType,
+                                live.UserName);
 
                             connection = QueryConnectionCache.Get(document);
                         }

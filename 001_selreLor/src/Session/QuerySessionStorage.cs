@@ -169,7 +169,7 @@ namespace selreLor.Session
 
         /// <summary>
         /// Matching order is Id, then file path for file-backed queries, then document name for
-        /// unsaved ones; a file-backed entry with no path match gets no name fallback.
+        /// unsaved ones still open; a file-backed entry with no path match gets no name fallback.
         /// </summary>
         private static QuerySessionItem FindCurrentQuery(
             QuerySessionSnapshot snapshot,
@@ -207,7 +207,13 @@ namespace selreLor.Session
                         StringComparison.OrdinalIgnoreCase));
             }
 
-            // Unsaved query match: document name.
+            // Unsaved query match: document name. SSMS reuses names such as SQLQuery1.sql, so a
+            // closed entry is never matched by name and keeps its own Id and text.
+            if (!existingQuery.IsOpen)
+            {
+                return null;
+            }
+
             return snapshot.Queries.FirstOrDefault(x =>
                 !x.IsFileBacked &&
                 string.Equals(

@@ -276,7 +276,7 @@ namespace selreLor.Snippets
             // The "$" anchor on trimmed text means nothing may follow the name.
             var match = Regex.Match(
                 trimmed,
-                @"^.*?\bEXEC(?:UTE)?\s+(?<name>[\[\]\w$#]+(?:\.[\[\]\w$#]+){0,2})$",
+                @"^.*?\b(?<keyword>EXEC(?:UTE)?)\s+(?<name>[\[\]\w$#]+(?:\.[\[\]\w$#]+){0,2})$",
                 RegexOptions.IgnoreCase);
 
             if (!match.Success)
@@ -357,12 +357,10 @@ namespace selreLor.Snippets
 
                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
-                // Replacement starts at the last "EXEC" inside the match, so text typed before it
-                // on the line is kept. The length runs to the end of the untrimmed text, which
+                // Replacement starts at the EXEC keyword of the call, so text typed before it on
+                // the line is kept. The length runs to the end of the untrimmed text, which
                 // includes trailing spaces.
-                var execIndex = match.Index + match.Value.LastIndexOf(
-                    "EXEC",
-                    StringComparison.OrdinalIgnoreCase);
+                var execIndex = match.Groups["keyword"].Index;
 
                 var replaceLength = beforeCursor.Length - execIndex;
 
@@ -400,7 +398,7 @@ namespace selreLor.Snippets
             var trimmed = beforeCursor.TrimEnd();
             var match = Regex.Match(
                 trimmed,
-                @"^.*?\bINSERT\s+INTO\s+(?<name>[\[\]\w$#]+(?:\.[\[\]\w$#]+){0,2})\s*(?:\(\s*\))?$",
+                @"^.*?\b(?<keyword>INSERT)\s+INTO\s+(?<name>[\[\]\w$#]+(?:\.[\[\]\w$#]+){0,2})\s*(?:\(\s*\))?$",
                 RegexOptions.IgnoreCase);
 
             if (!match.Success)
@@ -453,7 +451,7 @@ namespace selreLor.Snippets
 
                 await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
 
-                var insertIndex = match.Index + match.Value.LastIndexOf("INSERT", StringComparison.OrdinalIgnoreCase);
+                var insertIndex = match.Groups["keyword"].Index;
                 var replaceLength = beforeCursor.Length - insertIndex;
 
                 // The leftover "() VALUES ();" tail after the cursor is removed first. The cursor
