@@ -78,12 +78,9 @@ namespace selreLor.Stubs.UpdateServer
                 {
                     context = _listener.GetContext();
                 }
-                catch (Exception) when (!_listener.IsListening)
+                catch (Exception)
                 {
-                    return;
-                }
-                catch (HttpListenerException)
-                {
+                    // Dispose closes the listener, which ends the wait with an exception.
                     return;
                 }
 

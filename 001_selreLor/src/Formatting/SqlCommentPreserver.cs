@@ -275,7 +275,9 @@ namespace selreLor.Formatting
             var targetLine = FindSimilarLine(lines, comment.CodeLine);
 
             if (targetLine < 0)
+            {
                 targetLine = FindBestAnchorLine(lines, comment);
+            }
 
             if (targetLine < 0)
             {

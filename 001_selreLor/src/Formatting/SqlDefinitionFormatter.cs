@@ -47,12 +47,15 @@ namespace selreLor.Formatting
         }
 
         /// <summary>
+        /// Whitespace, line comments and block comments at the start of a definition.
+        /// </summary>
+        private const string LeadingCommentsPattern = @"^((?:\s|--[^\r\n]*|/\*[\s\S]*?\*/)*)";
+
+        /// <summary>
         /// Only a leading CREATE or CREATE OR ALTER of a procedure, view, function or trigger is
         /// rewritten, because the pattern is anchored with ^ and has no Multiline option; only
         /// whitespace and comments may stand before it. CREATE inside the body is left alone.
         /// </summary>
-        private const string LeadingCommentsPattern = @"^((?:\s|--[^\r\n]*|/\*[\s\S]*?\*/)*)";
-
         public static string ConvertToAlter(string definition)
         {
             if (string.IsNullOrWhiteSpace(definition))
