@@ -50,9 +50,11 @@ namespace selreLor.Updater
             string actualSha256;
 
             // The hash is computed after the wait, so the check covers the file as it is just
-            // before launch rather than at startup.
+            // before launch rather than at startup. The stream shares reading only and stays open
+            // until Main returns, so no other process can rewrite the installer between the check
+            // and its launch.
+            using FileStream stream = new FileStream(installerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             using (SHA256 sha256 = SHA256.Create())
-            using (FileStream stream = File.OpenRead(installerPath))
             {
                 // BitConverter yields uppercase pairs joined by hyphens; removing them gives 64
                 // characters, e.g. "AB-CD" becomes "ABCD".

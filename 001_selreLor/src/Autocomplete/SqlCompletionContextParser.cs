@@ -27,10 +27,10 @@ namespace selreLor.Autocomplete
                 )
                 \s+
                 (?<object>
-                    (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)
-                    (?:
+                    (?<first>\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)
+                    (?<dot>
                         \s*\.\s*
-                        (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)?
+                        (?<second>\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)?
                     )?
                 )
                 \s*
@@ -55,18 +55,15 @@ namespace selreLor.Autocomplete
 
             string prefix = objectText;
 
-            // The last dot splits the text, e.g. "dbo.Ord" gives schema "dbo" and prefix "Ord",
-            // while "Ord" leaves the schema null.
-            int dotIndex = objectText.LastIndexOf('.');
-
-            if (dotIndex >= 0)
+            // The dot between the two name parts splits the text, e.g. "dbo.Ord" gives schema
+            // "dbo" and prefix "Ord", while "Ord" leaves the schema null; a dot inside brackets
+            // stays part of the name.
+            if (match.Groups["dot"].Success)
             {
-                schema = objectText
-                    .Substring(0, dotIndex)
+                schema = match.Groups["first"].Value
                     .Trim();
 
-                prefix = objectText
-                    .Substring(dotIndex + 1)
+                prefix = match.Groups["second"].Value
                     .Trim();
             }
 

@@ -10,6 +10,7 @@ using System.Windows.Threading;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Formatting;
+using selreLor.Diagnostics;
 
 namespace selreLor.Autocomplete
 {
@@ -194,9 +195,17 @@ namespace selreLor.Autocomplete
             if (string.IsNullOrEmpty(_definitionTextBox.Text))
                 return;
 
-            // Clipboard.SetText can throw when another process holds the clipboard, and nothing
-            // here catches it.
-            Clipboard.SetText(_definitionTextBox.Text);
+            // Clipboard.SetText can throw when another process holds the clipboard; the failure is
+            // logged and the button keeps its text, so nothing reaches the dispatcher.
+            try
+            {
+                Clipboard.SetText(_definitionTextBox.Text);
+            }
+            catch (Exception ex)
+            {
+                GardeRia.Error(ex, "selreLor.Autocomplete.SqlCompletionPopup.OnCopyButtonClick");
+                return;
+            }
 
             _copyButton.Content = "Copied!";
             _copyFeedbackTimer.Stop();

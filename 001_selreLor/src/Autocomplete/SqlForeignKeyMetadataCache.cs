@@ -47,8 +47,8 @@ namespace selreLor.Autocomplete
                 await connection.OpenAsync();
 
                 // Matches keys where the table is either the parent or the referenced side.
-                // Ordering by name and then column id keeps each key's rows together and in column
-                // order, which the grouping loop depends on.
+                // Ordering by name, schema and then column id keeps each key's rows together and in
+                // column order, which the grouping loop depends on.
                 string sql = @"
                     SELECT
                         fk.name AS ForeignKeyName,
@@ -81,6 +81,7 @@ namespace selreLor.Autocomplete
                         )
                     ORDER BY
                         fk.name,
+                        parentSchema.name,
                         fkc.constraint_column_id;
                 ";
 
@@ -99,14 +100,18 @@ namespace selreLor.Autocomplete
                             string foreignKeyName =
                                 reader["ForeignKeyName"].ToString();
 
-                            // A new key starts whenever the name changes, which relies on the
-                            // ORDER BY above.
+                            // A key is named within its table's schema, so a new key starts
+                            // whenever the schema and name change, which relies on the ORDER BY
+                            // above.
+                            string keyName =
+                                reader["SchemaName"] + "." + foreignKeyName;
+
                             if (!string.Equals(
                                 currentName,
-                                foreignKeyName,
+                                keyName,
                                 StringComparison.OrdinalIgnoreCase))
                             {
-                                currentName = foreignKeyName;
+                                currentName = keyName;
 
                                 current = new SqlForeignKeyMetadata
                                 {

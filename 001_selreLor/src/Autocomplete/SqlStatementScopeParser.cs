@@ -200,7 +200,8 @@ namespace selreLor.Autocomplete
 
         /// <summary>
         /// Matches a final line that starts with any leading part of a statement keyword, such as
-        /// "SEL" or "UPD", and returns that line from the keyword on.
+        /// "SEL" or "UPD", and returns that line from the keyword on; \z anchors it to the end of
+        /// the text, so an earlier line never matches.
         /// </summary>
         private static string GetPendingStatementText(
             string sql)
@@ -223,7 +224,7 @@ namespace selreLor.Autocomplete
                         M(?:E(?:R(?:G(?:E)?)?)?)?
                     )
                     [^\r\n]*
-                    $
+                    \z
                 ",
                     RegexOptions.IgnorePatternWhitespace |
                     RegexOptions.CultureInvariant);

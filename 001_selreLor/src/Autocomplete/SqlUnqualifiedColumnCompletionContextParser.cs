@@ -23,8 +23,8 @@ namespace selreLor.Autocomplete
             }
 
             // The prefix must touch the end of the text, so trailing whitespace after a word gives
-            // no match.
-            const string pattern = @"(?i)(?:\bSELECT\b|\bWHERE\b|\bGROUP\s+BY\b|\bORDER\s+BY\b|\bHAVING\b|\bSET\b)[\s\S]*?(?<prefix>[A-Za-z_][A-Za-z0-9_]*)$";
+            // no match. A word right after FROM or JOIN names a table, so it is no column prefix.
+            const string pattern = @"(?i)(?:\bSELECT\b|\bWHERE\b|\bGROUP\s+BY\b|\bORDER\s+BY\b|\bHAVING\b|\bSET\b)[\s\S]*?\b(?<!\b(?:FROM|JOIN)\s+)(?<prefix>[A-Za-z_][A-Za-z0-9_]*)$";
 
             var match = Regex.Match(
                 statementText,

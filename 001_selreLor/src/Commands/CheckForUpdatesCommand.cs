@@ -6,6 +6,7 @@ using selreLor.Metadata;
 using Microsoft.VisualStudio.Shell.Interop;
 using selreLor.Parsing;
 using selreLor.Updates;
+using Task = System.Threading.Tasks.Task;
 
 namespace selreLor.Commands
 {

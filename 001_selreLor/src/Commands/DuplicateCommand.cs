@@ -109,11 +109,12 @@ var dte = _package
                 restorePoint,
                 Extend: false);
 
-            // Moving right by the inserted length, newline included, leaves the caret at the end
-            // of the copy so a repeat duplicates again below.
+            // Moving right by the inserted length, each line break counted as the one step the
+            // editor takes over it, leaves the caret at the end of the copy so a repeat duplicates
+            // again below.
             selection.CharRight(
                 Extend: false,
-                Count: duplicatedText.Length);
+                Count: duplicatedText.Replace("\r\n", "\n").Length);
         }
 
         private static void DuplicateLine(EnvDTE.TextSelection selection)
@@ -155,9 +156,10 @@ var dte = _package
                 restorePoint,
                 Extend: false);
 
+            // The editor takes a line break as one step, so "\r\n" counts once.
             selection.CharRight(
                 Extend: false,
-                Count: duplicatedText.Length);
+                Count: duplicatedText.Replace("\r\n", "\n").Length);
         }
     }
 }

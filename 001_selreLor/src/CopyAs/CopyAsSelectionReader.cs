@@ -29,7 +29,7 @@ namespace selreLor.CopyAs
 
             var result = new CopyAsSelection();
 
-            ReadColumns(
+            var skippedColumns = ReadColumns(
                 result,
                 gridStorage,
                 block.X,
@@ -41,12 +41,13 @@ namespace selreLor.CopyAs
                 block.X,
                 block.Right,
                 block.Y,
-                block.Bottom);
+                block.Bottom,
+                skippedColumns);
 
             return result;
         }
 
-        private static void ReadColumns(
+        private static HashSet<int> ReadColumns(
             CopyAsSelection result,
             object gridStorage,
             int startColumn,
@@ -68,6 +69,8 @@ namespace selreLor.CopyAs
                     "GetSchemaRow metodu bulunamadı.");
             }
 
+            var skippedColumns = new HashSet<int>();
+
             for (int column = startColumn;
                  column <= endColumn;
                  column++)
@@ -80,10 +83,13 @@ namespace selreLor.CopyAs
                         new object[] { column - 1 })
                     as DataRow;
 
-                // A column without a schema row is skipped. That makes Columns shorter than the
-                // row cells, and formatters pair them by index.
+                // A column without a schema row, such as the row-number column, is skipped here
+                // and in ReadRows, so Columns and the row cells still pair by index.
                 if (schemaRow == null)
+                {
+                    skippedColumns.Add(column);
                     continue;
+                }
 
                 result.Columns.Add(
                     new CopyAsColumn
@@ -93,6 +99,8 @@ namespace selreLor.CopyAs
                             schemaRow["DataType"] as Type
                     });
             }
+
+            return skippedColumns;
         }
 
         private static void ReadRows(
@@ -101,7 +109,8 @@ namespace selreLor.CopyAs
             int startColumn,
             int endColumn,
             long startRow,
-            long endRow)
+            long endRow,
+            HashSet<int> skippedColumns)
         {
             var getCellData =
                 gridStorage.GetType()
@@ -130,6 +139,9 @@ namespace selreLor.CopyAs
                      column <= endColumn;
                      column++)
                 {
+                    if (skippedColumns.Contains(column))
+                        continue;
+
                     var value =
                         gridStorage.GetCellDataAsString(
                             row,

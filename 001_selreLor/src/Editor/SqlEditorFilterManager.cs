@@ -164,20 +164,31 @@ namespace selreLor.Editor
             {
                 var mouseHandler = new SqlEditorMouseHandler(wpfTextView, _dte);
                 _mouseHandlers.Add(wpfTextView, mouseHandler);
+
+                // A closed view's entries are dropped, so closed views are neither kept nor
+                // iterated by the commit and expand loops.
+                wpfTextView.Closed += (sender, e) =>
+                {
+                    _filters.Remove(textView);
+                    _mouseHandlers.Remove(wpfTextView);
+                    _completionControllers.Remove(wpfTextView);
+                };
             }
 
-            // A controller is wired to the filter only when autocomplete is enabled at the time
-            // the view is first attached. Enabling it later affects only views attached after
-            // that.
+            // A controller is created only when autocomplete is enabled at the time the view is
+            // first attached. Enabling it later affects only views attached after that.
             if (SettingsService.Current.EnableAutocomplete && !_completionControllers.ContainsKey(wpfTextView))
             {
                 var completionController = new SqlCompletionController(wpfTextView);
                 _completionControllers.Add(wpfTextView, completionController);
+            }
 
-                if (_filters.TryGetValue(textView, out SqlEditorCommandFilter filter2))
-                {
-                    filter2.SetCompletionHandler(completionController);
-                }
+            // Handed to the filter on every attach, so a filter inserted on a later try still gets
+            // the view's controller.
+            if (_completionControllers.TryGetValue(wpfTextView, out SqlCompletionController controller) &&
+                _filters.TryGetValue(textView, out SqlEditorCommandFilter filter2))
+            {
+                filter2.SetCompletionHandler(controller);
             }
         }
 

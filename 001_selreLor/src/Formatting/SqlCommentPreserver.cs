@@ -170,7 +170,7 @@ namespace selreLor.Formatting
                 {
                     if (!inBlock)
                     {
-                        var startIndex = line.IndexOf("/*", pos, StringComparison.Ordinal);
+                        var startIndex = FindBlockCommentStartIndex(line, pos);
 
                         if (startIndex < 0)
                         {
@@ -279,7 +279,8 @@ namespace selreLor.Formatting
                 targetLine = FindBestAnchorLine(lines, comment);
             }
 
-            if (targetLine < 0)
+            // The anchor can be the slot after the last line, which holds no line to append to.
+            if (targetLine < 0 || targetLine >= lines.Count)
             {
                 lines.Add(comment.OriginalText);
                 return;
@@ -474,6 +475,50 @@ namespace selreLor.Formatting
                 }
 
                 if (!inSingleQuote && !inDoubleQuote && ch == '-' && next == '-')
+                {
+                    return i;
+                }
+            }
+
+            return -1;
+        }
+
+        /// <summary>
+        /// Returns the first "/*" at or after startIndex that is outside quotes and before any "--"
+        /// line comment, or -1; a quoted or commented "/*" opens no block comment.
+        /// </summary>
+        private static int FindBlockCommentStartIndex(string line, int startIndex)
+        {
+            var inSingleQuote = false;
+            var inDoubleQuote = false;
+
+            for (var i = 0; i < line.Length - 1; i++)
+            {
+                var ch = line[i];
+
+                if (ch == '\'' && !inDoubleQuote)
+                {
+                    inSingleQuote = !inSingleQuote;
+                    continue;
+                }
+
+                if (ch == '"' && !inSingleQuote)
+                {
+                    inDoubleQuote = !inDoubleQuote;
+                    continue;
+                }
+
+                if (inSingleQuote || inDoubleQuote)
+                {
+                    continue;
+                }
+
+                if (ch == '-' && line[i + 1] == '-')
+                {
+                    return -1;
+                }
+
+                if (ch == '/' && line[i + 1] == '*' && i >= startIndex)
                 {
                     return i;
                 }

@@ -72,6 +72,12 @@ namespace selreLor.Parsing
                 new[] { '.' },
                 StringSplitOptions.RemoveEmptyEntries);
 
+            // Text made only of dots and brackets names no object.
+            if (parts.Length == 0)
+            {
+                return null;
+            }
+
             if (parts.Length == 1)
             {
                 return new SqlObjectReference

@@ -33,6 +33,13 @@ namespace selreLor.Session
 
             var existing = Load();
 
+            // A file that is there but cannot be read is not overwritten, so its closed history
+            // is not lost; the caller sees the failure.
+            if (existing == null && File.Exists(SessionFile))
+            {
+                throw new IOException("Session file could not be read: " + SessionFile);
+            }
+
             if (existing?.Queries != null)
             {
                 foreach (var existingQuery in existing.Queries)

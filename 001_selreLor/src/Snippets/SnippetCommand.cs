@@ -102,18 +102,24 @@ namespace selreLor.Snippets
             }
 
             // The alias capture allows only plain identifier characters. "[t].*" still expands,
-            // but with a null alias.
+            // but with a null alias. Spaces typed after the star are stepped over first, so the
+            // replacement starts at the star.
             if (beforeCursor.TrimEnd().EndsWith("*"))
             {
                 string targetAlias = null;
 
                 var match = Regex.Match(
-                    beforeCursor,
+                    beforeCursor.TrimEnd(),
                     @"(?:(?<alias>[A-Za-z_][A-Za-z0-9_]*)\.)?\*$");
 
                 if (match.Success && match.Groups["alias"].Success)
                 {
                     targetAlias = match.Groups["alias"].Value;
+                }
+
+                if (beforeCursor.Length > beforeCursor.TrimEnd().Length)
+                {
+                    selection.CharLeft(false, beforeCursor.Length - beforeCursor.TrimEnd().Length);
                 }
 
                 await ExpandSelectStarAsync(dte, selection, targetAlias);

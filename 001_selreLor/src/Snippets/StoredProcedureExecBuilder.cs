@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using selreLor.Metadata;
@@ -92,7 +93,8 @@ namespace selreLor.Snippets
         }
 
         /// <summary>
-        /// Matches the type name case-insensitively. Unknown or null types give NULL.
+        /// Matches the type name case-insensitively. Unknown or null types give NULL. EXEC takes
+        /// only constants and variables, so dates and GUIDs get literals, not function calls.
         /// </summary>
         private static string GetExampleValue(string typeName)
         {
@@ -111,11 +113,11 @@ namespace selreLor.Snippets
                 case "datetime2":
                 case "smalldatetime":
                 case "datetimeoffset":
-                    return "GETDATE()";
+                    return "'" + DateTime.Today.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "'";
                 case "time":
                     return "'00:00:00'";
                 case "uniqueidentifier":
-                    return "NEWID()";
+                    return "'" + Guid.Empty + "'";
                 case "bit":
                     return "0";
                 case "tinyint":

@@ -14,6 +14,9 @@ namespace selreLor.Tests.Autocomplete
             Assert.Equal("c", alias.Prefix);
 
             Assert.Null(SqlAliasCompletionContextParser.Parse("SELECT c.C"));
+
+            Assert.Null(SqlUnqualifiedColumnCompletionContextParser.Parse("SELECT * FROM Ord"));
+            Assert.Equal("Cu", SqlUnqualifiedColumnCompletionContextParser.Parse("SELECT * FROM Orders WHERE Cu").Prefix);
         }
 
         [Fact]
@@ -34,6 +37,7 @@ namespace selreLor.Tests.Autocomplete
 
             var text = "SELECT a FROM dbo.A a; SELECT b FROM dbo.B b";
             Assert.Equal("SELECT a FROM dbo.A a", SqlStatementScopeParser.GetCurrentStatementText(text, 8));
+            Assert.Equal("UPD", SqlStatementScopeParser.GetCurrentStatementText("sp_who\nUPD"));
         }
 
         [Fact]

@@ -35,6 +35,8 @@ namespace selreLor.Tests.Formatting
                 "\n" +
                 "    SELECT 1;",
                 result);
+
+            Assert.Equal("SELECT '/*' AS a\nFROM t;", FormatSelection("select '/*' as a\nfrom t"));
         }
 
         [Fact]

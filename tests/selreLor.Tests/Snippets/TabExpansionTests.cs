@@ -52,6 +52,20 @@ namespace selreLor.Tests.Snippets
                     "",
                     "SELECT @Total;"),
                 exec);
+
+            var literals = StoredProcedureExecBuilder.Build(
+                new SqlObjectDefinition
+                {
+                    Parameters =
+                    {
+                        new SqlParameterInfo { Name = "@From", TypeName = "datetime" },
+                        new SqlParameterInfo { Name = "@Key", TypeName = "uniqueidentifier" }
+                    }
+                },
+                "dbo.Run");
+            Assert.Equal(
+                Lines("EXEC dbo.Run", "    @From = '" + DateTime.Today.ToString("yyyyMMdd") + "',", "    @Key = '00000000-0000-0000-0000-000000000000';"),
+                literals);
         }
 
         [Fact]

@@ -29,6 +29,10 @@ namespace selreLor.CopyAs.Formatters
 
             var type = GetCSharpTypeName(column.DataType);
 
+            // Every mapped type but string is a value type, which takes a null only as nullable.
+            if (type != "string" && selection.Rows.Any(row => row[0].IsNull))
+                type += "?";
+
             var values = selection.Rows
                 .Select(row =>
                     FormatValue(
@@ -66,12 +70,13 @@ namespace selreLor.CopyAs.Formatters
             CopyAsCell cell,
             Type dataType)
         {
-            // "null" is emitted regardless of the element type, so a value-type list such as
-            // List<int> will not compile if the selection contains nulls.
+            // "null" is emitted regardless of the element type; Format makes a value-type list
+            // nullable, such as List<int?>, when the selection contains nulls.
             if (cell.IsNull)
                 return "null";
 
-            if (dataType == typeof(string) ||
+            // Unmapped types are typed as string, so their values are quoted too.
+            if (GetCSharpTypeName(dataType) == "string" ||
                 dataType == typeof(char))
             {
                 return
@@ -108,8 +113,14 @@ namespace selreLor.CopyAs.Formatters
                     "\")";
             }
 
-            // Numeric and unknown types are emitted as raw text. Because unknown types are typed
-            // as string, they come out unquoted inside a string list.
+            // A decimal or float literal needs its suffix, since a bare fractional literal is a
+            // double. Other numeric types are emitted as raw text.
+            if (dataType == typeof(decimal))
+                return cell.Value + "m";
+
+            if (dataType == typeof(float))
+                return cell.Value + "f";
+
             return cell.Value;
         }
 

@@ -36,8 +36,8 @@ namespace selreLor.Search.DatabaseObjectSearch
         }
 
         /// <summary>
-        /// There is no catch here, unlike Find Usages, so a query or connection exception escapes
-        /// this async void handler. The finally block still restores the controls.
+        /// As in Find Usages, a query or connection exception is logged and shown rather than
+        /// escaping this async void handler. The finally block restores the controls.
         /// </summary>
         private async void BtnSearch_Click(
             object sender,
@@ -84,6 +84,16 @@ namespace selreLor.Search.DatabaseObjectSearch
                 // Cleared after new results are bound, so the preview never shows a definition
                 // from the previous result set.
                 txtPreview.Clear();
+            }
+            catch (Exception ex)
+            {
+                GardeRia.Error(
+                    ex,
+                    "selreLor.Search.DatabaseObjectSearch.DatabaseObjectSearchControl.BtnSearch_Click");
+
+                MessageBox.Show(
+                    "Database Object Search hatası:\r\n\r\n" + ex.Message,
+                    "selreLor");
             }
             finally
             {

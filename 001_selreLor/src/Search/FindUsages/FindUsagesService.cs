@@ -138,7 +138,8 @@ namespace selreLor.Search.FindUsages
         {
             // This LIKE pre-filter is wide: underscores and brackets in the names act as
             // wildcards, and no word boundary is applied. ContainsObjectReference narrows the rows
-            // afterwards.
+            // afterwards. The written brackets of "[schema].[object]" are escaped as "[[]", since
+            // a bare "[" would open a character class.
             using (var command =
                 new SqlCommand(@"
   SELECT DISTINCT
@@ -155,7 +156,7 @@ namespace selreLor.Search.FindUsages
       '%' + @SchemaName + '.' + @ObjectName + '%'
       OR
       M.definition COLLATE Latin1_General_100_CI_AI LIKE
-      '%[' + @SchemaName + '].[' + @ObjectName + ']%'
+      '%[[]' + @SchemaName + '].[[]' + @ObjectName + ']%'
   )
   AND O.type IN (
       'P',
