@@ -31,10 +31,10 @@ namespace selreLor.Autocomplete
                 (?:EXEC|EXECUTE)
                 \s+
                 (?<object>
-                    (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)
-                    (?:
+                    (?<first>\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)
+                    (?<dot>
                         \s*\.\s*
-                        (?:\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)?
+                        (?<second>\[[^\]]*\]?|[A-Za-z_][A-Za-z0-9_$#@]*)?
                     )?
                 )
                 \s*
@@ -58,14 +58,12 @@ namespace selreLor.Autocomplete
             string schema = null;
             string prefix = rawObject;
 
-            // LastIndexOf splits at the final dot, so a bracketed schema containing a dot keeps
-            // everything before it as the schema.
-            int dotIndex = rawObject.LastIndexOf('.');
-
-            if (dotIndex >= 0)
+            // The dot between the two name parts splits the text, so a dot inside brackets stays
+            // part of the schema or the name.
+            if (match.Groups["dot"].Success)
             {
-                schema = rawObject.Substring(0, dotIndex).Trim();
-                prefix = rawObject.Substring(dotIndex + 1).Trim();
+                schema = match.Groups["first"].Value.Trim();
+                prefix = match.Groups["second"].Value.Trim();
             }
 
             schema = RemoveBrackets(schema);

@@ -1,5 +1,6 @@
 using selreLor.Metadata;
 using System;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -259,10 +260,10 @@ namespace selreLor.Formatting
                 case "datetime2":
                 case "smalldatetime":
                 case "datetimeoffset":
-                    return "GETDATE()";
+                    return "'" + DateTime.Today.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + "'";
 
                 case "uniqueidentifier":
-                    return "NEWID()";
+                    return "'" + Guid.Empty + "'";
 
                 case "bit":
                     return "0";
@@ -283,7 +284,8 @@ namespace selreLor.Formatting
                 case "binary":
                     return "0x";
 
-                // Any type not listed here, including null, gets NULL as its example value.
+                // Any type not listed here, including null, gets NULL as its example value. EXEC
+                // takes only constants and variables, so dates and GUIDs get literals.
                 default:
                     return "NULL";
             }

@@ -50,6 +50,7 @@ namespace selreLor.Tests.Formatting
                 ObjectName = "GetOrders",
                 DatabaseUser = "jane",
                 DatabaseDate = new DateTime(2026, 5, 4, 10, 30, 0),
+                Parameters = { new SqlParameterInfo { Name = "@From", TypeName = "date" } },
                 Definition =
                     "-- =============================================\n" +
                     "-- Author\t\t: JOHN\n" +
@@ -64,6 +65,7 @@ namespace selreLor.Tests.Formatting
             Assert.Contains("-- Author\t\t: JOHN", script);
             Assert.Contains("-- Update user\t: JANE", script);
             Assert.Contains("-- Description\t: Lists orders", script);
+            Assert.Contains("-- EXEC dbo.GetOrders @From = '" + DateTime.Today.ToString("yyyyMMdd") + "'", script);
 
             Assert.Equal("/* v2 */\nALTER VIEW dbo.V AS SELECT 1", SqlDefinitionFormatter.ConvertToAlter("/* v2 */\nCREATE OR ALTER VIEW dbo.V AS SELECT 1"));
             Assert.Equal("SELECT 1\nCREATE VIEW dbo.V", SqlDefinitionFormatter.ConvertToAlter("SELECT 1\nCREATE VIEW dbo.V"));
