@@ -104,7 +104,7 @@ namespace selreLor.Autocomplete
                             // whenever the schema and name change, which relies on the ORDER BY
                             // above.
                             string keyName =
-                                reader["SchemaName"] + "." + foreignKeyName;
+                                reader["SchemaName"].ToString() + "." + foreignKeyName;
 
                             if (!string.Equals(
                                 currentName,

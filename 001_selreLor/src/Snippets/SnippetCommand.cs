@@ -117,9 +117,11 @@ namespace selreLor.Snippets
                     targetAlias = match.Groups["alias"].Value;
                 }
 
-                if (beforeCursor.Length > beforeCursor.TrimEnd().Length)
+                var trailingSpaces = beforeCursor.Length - beforeCursor.TrimEnd().Length;
+
+                if (trailingSpaces > 0)
                 {
-                    selection.CharLeft(false, beforeCursor.Length - beforeCursor.TrimEnd().Length);
+                    selection.CharLeft(false, trailingSpaces);
                 }
 
                 await ExpandSelectStarAsync(dte, selection, targetAlias);
