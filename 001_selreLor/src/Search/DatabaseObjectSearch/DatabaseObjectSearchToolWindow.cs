@@ -69,7 +69,7 @@ namespace selreLor.Search.DatabaseObjectSearch
                 return;
             }
 
-            windowFrame.CloseFrame(0x10100u);
+            windowFrame.CloseFrame((uint)__FRAMECLOSE.FRAMECLOSE_NoSave);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace selreLor.Search.FindUsages
         /// the tool window.
         /// </summary>
         private const uint ActivateDocumentWindowCommandId =
-            289u;
+            (uint)VSConstants.VSStd97CmdID.PaneActivateDocWindow;
 
         public FindUsagesToolWindow()
             : base(null)
@@ -95,7 +95,7 @@ namespace selreLor.Search.FindUsages
 
             // Flag bits are passed unchanged to IVsWindowFrame.CloseFrame.
             const uint FrameCloseFlags =
-                0x00010100u;
+                (uint)__FRAMECLOSE.FRAMECLOSE_NoSave;
 
             windowFrame.CloseFrame(
                 FrameCloseFlags);

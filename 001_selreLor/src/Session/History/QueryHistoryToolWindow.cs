@@ -16,9 +16,9 @@ namespace selreLor.Session.History
         /// <summary>
         /// This HRESULT is returned for every command except activate-document-window.
         /// </summary>
-        private const int CommandNotSupported = unchecked((int)0x80040100);
-        private const uint ActivateDocumentWindowCommandId = 289;
-        private const uint CloseFrameOptions = 0x10100;
+        private const int CommandNotSupported = (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
+        private const uint ActivateDocumentWindowCommandId = (uint)VSConstants.VSStd97CmdID.PaneActivateDocWindow;
+        private const uint CloseFrameOptions = (uint)__FRAMECLOSE.FRAMECLOSE_NoSave;
 
         public QueryHistoryToolWindow() : base(null)
         {
