@@ -292,8 +292,6 @@ namespace selreLor.Autocomplete
                         return;
                     }
 
-                    var context = tableContext;
-
                     var connectionInfo = SsmsConnectionService.GetActiveConnection();
 
                     // Every suggestion below needs live metadata. Without an active connection the
@@ -408,7 +406,7 @@ namespace selreLor.Autocomplete
                         }
                     }
 
-                    if (context == null)
+                    if (tableContext == null)
                     {
                         _popup.Close();
                         continue;
@@ -417,17 +415,17 @@ namespace selreLor.Autocomplete
                     // The object search runs first; in a JOIN clause its results are then
                     // re-ordered by how strongly each object relates to the tables already in the
                     // statement.
-                    var suggestions = await SqlMetadataCache.SearchAsync(connectionInfo, context);
+                    var suggestions = await SqlMetadataCache.SearchAsync(connectionInfo, tableContext);
 
                     // Matches any clause that contains JOIN, for example LEFT JOIN or INNER JOIN.
-                    if (context.Clause
+                    if (tableContext.Clause
                         .IndexOf("JOIN", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        var currentStatementText2 =
+                        var selectStatementText =
                             GetCurrentStatementText(textBeforeCaret);
 
                         var references =
-                            SqlTableReferenceParser.Parse(currentStatementText2);
+                            SqlTableReferenceParser.Parse(selectStatementText);
 
                         var foreignKeys =
                             new List<SqlForeignKeyMetadata>();
@@ -446,8 +444,7 @@ namespace selreLor.Autocomplete
                             foreignKeys.AddRange(tableForeignKeys);
                         }
 
-                        var columnMetadata = await SqlJoinMetadataCache.GetColumnsAsync(connectionInfo);
-                        var joinColumns = columnMetadata;
+                        var joinColumns = await SqlJoinMetadataCache.GetColumnsAsync(connectionInfo);
 
                         var historyRelations =
                             SqlJoinHistoryCache.GetRelations(connectionInfo);

@@ -1053,26 +1053,26 @@ namespace selreLor.Autocomplete
 
             var template = new ControlTemplate(typeof(TabItem));
 
-            var border2 = new FrameworkElementFactory(typeof(Border));
-            border2.SetBinding(Border.BackgroundProperty,
+            var templateBorder = new FrameworkElementFactory(typeof(Border));
+            templateBorder.SetBinding(Border.BackgroundProperty,
                 new System.Windows.Data.Binding("Background")
                 {
                     RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
                 });
 
-            border2.SetBinding(Border.BorderBrushProperty,
+            templateBorder.SetBinding(Border.BorderBrushProperty,
                 new System.Windows.Data.Binding("BorderBrush")
                 {
                     RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
                 });
 
-            border2.SetBinding(Border.BorderThicknessProperty,
+            templateBorder.SetBinding(Border.BorderThicknessProperty,
                 new System.Windows.Data.Binding("BorderThickness")
                 {
                     RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
                 });
 
-            border2.SetValue(Border.PaddingProperty, new Thickness(8, 3, 8, 3));
+            templateBorder.SetValue(Border.PaddingProperty, new Thickness(8, 3, 8, 3));
 
             var contentPresenter = new FrameworkElementFactory(typeof(ContentPresenter));
             contentPresenter.SetValue(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
@@ -1083,8 +1083,8 @@ namespace selreLor.Autocomplete
                     RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
                 });
 
-            border2.AppendChild(contentPresenter);
-            template.VisualTree = border2;
+            templateBorder.AppendChild(contentPresenter);
+            template.VisualTree = templateBorder;
 
             style.Setters.Add(new Setter(Control.TemplateProperty, template));
             // The template has a default 1 px bottom border, and the selection trigger raises it

@@ -186,9 +186,9 @@ namespace selreLor.Editor
             // Handed to the filter on every attach, so a filter inserted on a later try still gets
             // the view's controller.
             if (_completionControllers.TryGetValue(wpfTextView, out SqlCompletionController controller) &&
-                _filters.TryGetValue(textView, out SqlEditorCommandFilter filter2))
+                _filters.TryGetValue(textView, out SqlEditorCommandFilter attachedFilter))
             {
-                filter2.SetCompletionHandler(controller);
+                attachedFilter.SetCompletionHandler(controller);
             }
         }
 
