@@ -262,8 +262,8 @@ namespace selreLor.Editor
                 return false;
 
             // "*" follows the typed "/", and the block closes two lines down. Moving right 4 from
-            // the start covers "*", CR, LF and "*", which leaves the caret after "* " on the
-            // middle line... more precisely at index 4, just before the space.
+            // the start covers "*", the line break (one step), "*" and the space, which leaves the
+            // caret after "* " on the middle line.
             string template = "*\r\n* \r\n*/";
             EditPoint cursor = selection.ActivePoint.CreateEditPoint();
             selection.Insert(template, (int)vsInsertFlags.vsInsertFlagsContainNewText);
