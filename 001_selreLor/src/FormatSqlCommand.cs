@@ -168,13 +168,13 @@ namespace selreLor
             var selectionStart =
                 selection.TopPoint.CreateEditPoint();
 
-            var endOfLine =
+            var lineStart =
                 selection.TopPoint.CreateEditPoint();
 
-            endOfLine.StartOfLine();
+            lineStart.StartOfLine();
 
             var textBeforeSelection =
-                endOfLine.GetText(selectionStart);
+                lineStart.GetText(selectionStart);
 
             if (Regex.IsMatch(
                     textBeforeSelection,
